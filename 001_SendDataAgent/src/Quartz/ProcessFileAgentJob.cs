@@ -1,0 +1,6 @@
+namespace SendDataAgent.Quartz
+{
+    public class ProcessFileAgentJob
+    {
+    }
+}
