@@ -43,7 +43,9 @@ namespace SendDataAgent
 
         public async Task StopAsync()
         {
+            Host.Services.GetService<AgentScheduler>().Stop();
             await Host.StopAsync(); 
+            Host.Dispose();
         }
 
         private bool ValidateConfiguration()

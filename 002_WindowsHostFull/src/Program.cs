@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using SendDataAgent;
 using SendDataAgent.Models;
+using Serilog;
 using System;
 using Topshelf;
 
@@ -19,6 +20,8 @@ namespace WindowsHostFull
 
         static void Main(string[] args)
         {
+            Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Console().CreateLogger();
+
             HostFactory.Run(x =>
             {
                 x.AddCommandLineDefinition("configure", f => {

@@ -27,6 +27,7 @@ namespace WindowsHostFull
         string ServiceDirectory(string[] args = null)
         {
             var path = "";
+            args = args ?? Environment.GetCommandLineArgs();
             if (Debugger.IsAttached || (args != null && args.Contains("--debug")))
             {
                 path = Directory.GetCurrentDirectory();
@@ -42,14 +43,14 @@ namespace WindowsHostFull
         {
             // Without a saved configuration the process exits with code 0, so service recovery set
             // to crashes only does not restart it.
-            if (!File.Exists(string.Format("{0}\\UserConfig.json", ServiceDirectory()))) {
+            if (!File.Exists(string.Format("{0}/UserConfig.json", ServiceDirectory()))) {
 
                 Console.WriteLine("Nenhum arquivo de configuração encontrado, use a opção -configure para configurar o serviço");    
                 System.Environment.Exit(0);
             
             }
 
-            using (StreamReader reader = File.OpenText(string.Format("{0}\\UserConfig.json", ServiceDirectory()))) {
+            using (StreamReader reader = File.OpenText(string.Format("{0}/UserConfig.json", ServiceDirectory()))) {
 
                 var serializer = new JsonSerializer();
                 AgentConfiguration configuration = (AgentConfiguration)serializer.Deserialize(reader, typeof(AgentConfiguration));
@@ -63,7 +64,7 @@ namespace WindowsHostFull
 
             // CreateText overwrites any existing UserConfig.json in full, so a save replaces all
             // earlier settings.
-            using (StreamWriter file = File.CreateText(string.Format("{0}\\UserConfig.json", ServiceDirectory())))
+            using (StreamWriter file = File.CreateText(string.Format("{0}/UserConfig.json", ServiceDirectory())))
             {
                 JsonSerializer serializer = new JsonSerializer();
                 serializer.Serialize(file, conf);
@@ -150,9 +151,9 @@ namespace WindowsHostFull
         {
             try
             {
-                // Blocks until the agent finishes stopping. In configure mode SendAgent is null,
-                // so this throws, is caught and returns false.
-                SendAgent.StopAsync().Wait();
+                // Blocks until the agent finishes stopping. In configure mode SendAgent is null
+                // and there is nothing to stop.
+                SendAgent?.StopAsync().Wait();
                 Serilog.Log.Information("parando serviço");
                 return true;
             }

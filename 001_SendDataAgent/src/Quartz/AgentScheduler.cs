@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Quartz;
 using RabbitMQ.Client;
 using Serilog;
-using SendDataAgent.Configuration;
 using SendDataAgent.Database;
 using SendDataAgent.Models;
 using SendDataAgent.Portal;

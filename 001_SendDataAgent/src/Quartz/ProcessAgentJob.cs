@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Quartz;
 using Serilog;
-using SendDataAgent.Configuration;
 using SendDataAgent.Database;
 using SendDataAgent.Models;
 using SendDataAgent.Portal;
@@ -9,6 +8,7 @@ using SendDataAgent.Rabbit;
 using SendDataAgent.Utils;
 using System;
 using System.Configuration;
+using System.Data.Common;
 using System.IO;
 using System.IO.Compression;
 using System.Threading;

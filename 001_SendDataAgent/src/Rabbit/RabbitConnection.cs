@@ -96,6 +96,7 @@ namespace SendDataAgent.Rabbit
                 Password = _QueueConfig.RabbitPass,
                 VirtualHost = _QueueConfig.VirtualHost,
                 AutomaticRecoveryEnabled = true,
+                UseBackgroundThreadsForIO = true,
                 NetworkRecoveryInterval = TimeSpan.FromSeconds(5),
                 RequestedHeartbeat = 5
             };
