@@ -41,11 +41,11 @@ namespace Portal
                 var id = parts.Length == 3 ? parts[1] : null;
                 var body = new MemoryStream();
                 context.Request.InputStream.CopyTo(body);
-                var json = context.Request.ContentType?.StartsWith("application/json") == true ? JToken.Parse(Encoding.UTF8.GetString(body.ToArray())) : null;
                 object answer = null;
 
                 try
                 {
+                    var json = context.Request.ContentType?.StartsWith("application/json") == true ? JToken.Parse(Encoding.UTF8.GetString(body.ToArray())) : null;
                     switch (id == null ? string.Join("/", parts) : $"{parts[0]}/{parts[2]}")
                     {
                         case "agents/validate":
@@ -73,10 +73,11 @@ namespace Portal
                             Console.WriteLine($"execução {id} cancelada");
                             break;
                         case "files":
-                            answer = Guid.NewGuid().ToString("N");
-                            files[(string)answer] = Path.GetFullPath($"Recebidos/{answer}.zip");
-                            File.WriteAllBytes(files[(string)answer], body.ToArray());
-                            Console.WriteLine($"arquivo {answer} recebido: {files[(string)answer]}");
+                            var token = Guid.NewGuid().ToString("N");
+                            files[token] = Path.GetFullPath($"Recebidos/{token}.zip");
+                            File.WriteAllBytes(files[token], body.ToArray());
+                            Console.WriteLine($"arquivo {token} recebido: {files[token]}");
+                            answer = token;
                             break;
                         case "files/confirm":
                             Console.WriteLine($"arquivo {id} confirmado: {json["FileName"]}, tentativa {json["JobExectutionAttempt"]}, {files[id]}");
@@ -96,7 +97,7 @@ namespace Portal
                 }
                 catch (Exception ex)
                 {
-                    // Unknown tokens, attempts, files or calls are refused
+                    // Unknown tokens, attempts, files or calls, and bodies that are not JSON, are refused
                     Console.WriteLine($"recusado {context.Request.Url.AbsolutePath}: {ex.Message}");
                     answer = null;
                     context.Response.StatusCode = 404;
