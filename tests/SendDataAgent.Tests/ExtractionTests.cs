@@ -66,6 +66,18 @@ namespace SendDataAgent.Tests
         }
 
         [Fact]
+        public void AParameterWithoutValueIsSentAsNull()
+        {
+            CreateItems(4);
+            var job = Request(4, 1);
+            job.ExtractionCommnadText = "select id, nome from itens where id >= coalesce(@minimo, 2) order by id";
+            job.Parameters["minimo"] = null;
+            var file = new ProcessAgentJob(null, null, null).ExecuteJobOnClient(job);
+            Assert.Equal(ItemsFile, File.ReadAllText(file.FullName));
+            file.Delete();
+        }
+
+        [Fact]
         public void ReportsAServerThatCannotBeReached()
         {
             var ex = Assert.Throws<Exception>(() => new ProcessAgentJob(null, null, null).ExecuteJobOnClient(Request(2, 1)));

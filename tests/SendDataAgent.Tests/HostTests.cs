@@ -2,6 +2,9 @@ using Newtonsoft.Json;
 using RabbitMQ.Client;
 using SendDataAgent.Models;
 using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace SendDataAgent.Tests
@@ -31,6 +34,27 @@ namespace SendDataAgent.Tests
                 host.Stop();
                 Assert.Equal(0, host.Exit());
                 Assert.Contains("parando serviço", host.Output);
+            }
+        }
+
+        [Fact]
+        public void AJobWhoseAttemptCannotBeOpenedDoesNotHoldUpTheNext()
+        {
+            // No portal listens, so opening the attempt fails for each job
+            using (var connection = new ConnectionFactory().CreateConnection())
+            using (var channel = connection.CreateModel())
+            {
+                channel.QueueDelete("pool#903");
+                using (var host = new TestProcess("WindowsHostFull", "--debug", "{\"Name\":\"Teste\",\"AgentPoolId\":903}"))
+                {
+                    host.WaitFor("Iniciando Agente");
+                    foreach (var execution in new[] { 1, 2 })
+                        channel.BasicPublish("", "pool#903", null, Encoding.UTF8.GetBytes($"{{\"JobExecution\":{execution}}}"));
+
+                    for (var i = 0; i < 100 && Regex.Matches(host.Output, "Não foi possivel marcar essa tentativa").Count < 2; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(2, Regex.Matches(host.Output, "Não foi possivel marcar essa tentativa").Count);
+                }
             }
         }
 

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using RabbitMQ.Client;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -47,6 +48,15 @@ namespace SendDataAgent.Tests
             return Regex.Match(Portal.Output, $"tentativa (\\d+) aberta: execução {Execution}, agente Agente E2E").Groups[1].Value;
         }
 
+        /// <summary>
+        /// The jobs of pool#902 delivered to the agent and not yet acknowledged
+        /// </summary>
+        public static string Unacknowledged()
+        {
+            var ctl = Process.Start(new ProcessStartInfo("rabbitmqctl", "-q list_queues name messages_unacknowledged") { RedirectStandardOutput = true });
+            return Regex.Match(ctl.StandardOutput.ReadToEnd(), @"pool#902\s+(\d+)").Groups[1].Value;
+        }
+
         public string Statuses(string Attempt)
         {
             return string.Join(",", Regex.Matches(Portal.Output, $"tentativa {Attempt} status (\\d+)").Select(m => m.Groups[1].Value));
@@ -91,11 +101,14 @@ namespace SendDataAgent.Tests
         [Fact]
         public void AJobCancelledAtThePortalStopsAfterStepOne()
         {
+            var unacknowledged = RunningAgent.Unacknowledged();
             _Running.Post("executions/203/cancel", null);
             var attempt = _Running.Send(203);
             _Running.Agent.WaitFor("A execução da tarefa 203 foi cancelada no portal");
             Assert.Equal("0,1,1", _Running.Statuses(attempt));
             Assert.DoesNotContain($"tentativa {attempt} fechada", _Running.Portal.Output);
+            // Taken off the queue, so it does not come back
+            Assert.Equal(unacknowledged, RunningAgent.Unacknowledged());
         }
 
         [Fact]

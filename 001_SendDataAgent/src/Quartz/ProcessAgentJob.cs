@@ -63,6 +63,7 @@ namespace SendDataAgent.Quartz
                         logMessage,
                         1);
 
+                    _Connection.Chanel.BasicAck(_DeliveryTag, false);
                     Log.Logger.Information(logMessage);
 
                     return Task.CompletedTask;
@@ -245,7 +246,7 @@ namespace SendDataAgent.Quartz
                         var param = command.CreateParameter();
 
                         param.ParameterName = parameter.Key;
-                        param.Value = parameter.Value;
+                        param.Value = parameter.Value ?? DBNull.Value;
 
                         command.Parameters.Add(param);
 

@@ -66,6 +66,7 @@ namespace SendDataAgent.Rabbit
             }catch(Exception ex)
             {
                 Log.Error(ex, "Não foi possivel criar os canais de comunicação com o servidor de mensagens");
+                throw;
             }
         }
 

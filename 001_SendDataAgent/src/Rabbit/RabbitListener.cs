@@ -57,6 +57,7 @@ namespace SendDataAgent.Rabbit
                 catch (Exception ex)
                 {
                     Log.Logger.Error(ex, "Não foi possivel marcar essa tentativa de execução");
+                    _Connection.Chanel.BasicNack(ea.DeliveryTag, false, false);
                     throw new JobExecutionException(ex);
                 }
 
