@@ -22,7 +22,7 @@ namespace SendDataAgent.Tests
         {
             if (userConfig != null)
                 File.WriteAllText(Path.Combine(Directory, "UserConfig.json"), userConfig);
-            var project = program == "Portal" ? "stubs/Portal" : "002_WindowsHostFull";
+            var project = program == "Portal" ? "stubs/Portal" : "WindowsHostFull";
             var start = new ProcessStartInfo(AppContext.BaseDirectory.Replace("tests/SendDataAgent.Tests", project) + program, args)
             {
                 WorkingDirectory = Directory,
