@@ -53,8 +53,7 @@ namespace WindowsHostFull
             using (StreamReader reader = File.OpenText(string.Format("{0}/UserConfig.json", ServiceDirectory()))) {
 
                 var serializer = new JsonSerializer();
-                AgentConfiguration configuration = (AgentConfiguration)serializer.Deserialize(reader, typeof(AgentConfiguration));
-                return configuration;
+                return (AgentConfiguration)serializer.Deserialize(reader, typeof(AgentConfiguration));
             
             }
             

@@ -21,8 +21,6 @@ namespace SendDataAgent.Quartz
         public async static void AddQuartz(this IServiceCollection services)
         {
             //Configuring BackgroudJobs with Scheduler and Jobs
-            var serviceProvider = services.BuildServiceProvider();
-
             var schedFact = new StdSchedulerFactory();
 
             var sched = schedFact.GetScheduler().Result;
