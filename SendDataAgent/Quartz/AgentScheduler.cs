@@ -37,11 +37,11 @@ namespace SendDataAgent.Quartz
             _sched.Shutdown().Wait();
         }
 
-        public void TriggerProcessJob(string JobExecution, int JobExectutionAttempt, ulong DeliveryTag)
+        public void TriggerProcessJob(string JobExecutionJson, int JobExectutionAttempt, ulong DeliveryTag)
         {
             ITrigger trigger = TriggerBuilder.Create()
                 .ForJob(ProcessJobKey)
-                .UsingJobData("JobExecution", JobExecution)
+                .UsingJobData("JobExecution", JobExecutionJson)
                 .UsingJobData("JobExectutionAttempt", JobExectutionAttempt)
                 .UsingJobData("DeliveryTag",(double) DeliveryTag)
                 .StartNow()
